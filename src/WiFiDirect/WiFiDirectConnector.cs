@@ -1,0 +1,139 @@
+using Quavilor.SecondScreen.Diagnostics;
+using System;
+using System.Threading;
+using System.Threading.Tasks;
+using Windows.Devices.Enumeration;
+using Windows.Devices.WiFiDirect;
+
+namespace Quavilor.SecondScreen.Network.WiFiDirect
+{
+    /// <summary>
+    /// Wi-Fi Direct Connector
+    /// </summary>
+    public class WiFiDirectConnector
+    {
+        /// <summary>
+        /// Request to pair with a device.
+        /// </summary>
+        /// <param name="pairing">Device pairing</param>
+        /// <returns>DevicePairingResultStatus</returns>
+        public async Task<DevicePairingResultStatus> RequestPairDeviceAsync(DeviceInformationPairing pairing)
+        {
+            // Kept outside the try so the handler can be attached, used and detached on the same
+            // pairing object.
+            DeviceInformationCustomPairing customPairing_ = null;
+            DevicePairingResultStatus result = DevicePairingResultStatus.InvalidResultStatus;
+
+            try
+            {
+                if ((pairing == null) ||
+                    !(pairing.CanPair))
+                {
+                    // Returns InvalidResultStatus when there is no pairing object or the device
+                    // cannot be paired.
+                    return result;
+                }
+
+
+                bool isPaired = pairing.IsPaired;
+                Log.Write("isPaired = " + isPaired.ToString());
+
+                // Specify custom pairing in the Pairing property.
+                // This gets access to the Pairing events, which allow for
+                // custom association and provide a Pin when one is
+                // required for paired or un-paired devices.
+
+                customPairing_ = pairing.Custom;
+                // The handler must be attached before PairAsync so the ConfirmOnly request can be
+                // accepted during pairing.
+                customPairing_.PairingRequested += OnPairingRequested;
+
+                // Start an async operation to pair the
+                // device using a specific DevicePairingKinds
+
+                DevicePairingKinds ceremoniesSelected = DevicePairingKinds.ConfirmOnly;
+                uint protectionLevelSelected = (uint)DevicePairingProtectionLevel.Default;
+
+                Log.Write("protectionLevelSelected = " + protectionLevelSelected.ToString());
+
+                var task = customPairing_.PairAsync(ceremoniesSelected, (DevicePairingProtectionLevel)protectionLevelSelected);
+                // Blocks the calling thread until pairing finishes instead of awaiting, so this
+                // async method does not yield while pairing.
+                task.AsTask().Wait();
+                DevicePairingResult pairResult_ = task.GetResults();
+
+                result = pairResult_.Status;
+                Log.Write("pairResult_.Status = " + pairResult_.Status.ToString());
+
+                // Skipped if pairing throws, which leaves OnPairingRequested attached to this
+                // pairing object.
+                customPairing_.PairingRequested -= OnPairingRequested;
+            }
+            catch (Exception ex)
+            {
+                Log.Write("Exception : " + ex.Message);
+            }
+
+            return result;
+        }
+
+
+        /// <summary>
+        /// Connect to targeted device.
+        /// </summary>
+        /// <param name="device">Device information</param>
+        /// <returns>WiFiDirectConnectionStatus</returns>
+        public async Task<WiFiDirectConnectionStatus> ConnectWiFiDirectAsync(DeviceInformation device)
+        {
+            Log.Write("(+)");
+
+            WiFiDirectConnectionStatus connectionStatus = WiFiDirectConnectionStatus.Disconnected;
+
+            if (device == null)
+            {
+                return connectionStatus;
+            }
+
+            try
+            {
+                Log.Write("FromIdAsync connecting...");
+
+                WiFiDirectDevice wiFiDirectDevice = null;
+                // Gives FromIdAsync 10 seconds; on timeout the cancellation throws, is logged, and
+                // Disconnected is returned.
+                using (var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10)))
+                {
+                    wiFiDirectDevice = await WiFiDirectDevice.FromIdAsync(device.Id).AsTask(cts.Token);
+                }
+                if (wiFiDirectDevice == null)
+                {
+                    return connectionStatus;
+                }
+
+                Log.Write("ConnectionStatus = " + wiFiDirectDevice.ConnectionStatus.ToString());
+                // The status is read once, right after FromIdAsync returns; later changes on the
+                // device are not reported.
+                return wiFiDirectDevice.ConnectionStatus;
+            }
+            catch (Exception ex)
+            {
+                Log.Write("Exception : " + ex.Message);
+            }
+
+            return connectionStatus;
+        }
+
+        private void OnPairingRequested(DeviceInformationCustomPairing sender, DevicePairingRequestedEventArgs args)
+        {
+            Log.Write("ID : " + args.DeviceInformation.Id);
+
+            // Only confirm-only requests are accepted; any other pairing kind is left unanswered
+            // and that pairing does not complete.
+            if (args.PairingKind == DevicePairingKinds.ConfirmOnly)
+            {
+                Log.Write("args.Accept()");
+                args.Accept();
+            }
+        }
+    }
+}
