@@ -22,14 +22,14 @@ namespace Quavilor.SecondScreen.Network.WiFiDirect
             // Kept outside the try so the handler can be attached, used and detached on the same
             // pairing object.
             DeviceInformationCustomPairing customPairing_ = null;
-            DevicePairingResultStatus result = DevicePairingResultStatus.InvalidResultStatus;
+            DevicePairingResultStatus result = DevicePairingResultStatus.Failed;
 
             try
             {
                 if ((pairing == null) ||
                     !(pairing.CanPair))
                 {
-                    // Returns InvalidResultStatus when there is no pairing object or the device
+                    // Returns Failed when there is no pairing object or the device
                     // cannot be paired.
                     return result;
                 }

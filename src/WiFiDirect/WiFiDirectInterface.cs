@@ -159,13 +159,13 @@ namespace Quavilor.SecondScreen.Network.WiFiDirect
             {
                 WiFiError wiFiError;
                 // The first argument is the requested WLAN client version.
-                wiFiError = NativeWiFi.WlanOpenHandle(2, IntPtr.Zero, out _, out clientHandle);
+                wiFiError = (WiFiError)NativeWiFi.WlanOpenHandle(2, IntPtr.Zero, out _, out clientHandle);
                 if (wiFiError != WiFiError.Success)
                 {
                     return false;
                 }
 
-                var getResult = NativeWiFi.WlanQueryInterface(clientHandle, ref interfaceId, NativeWiFi.WLAN_INTF_OPCODE.wlan_intf_opcode_radio_state, IntPtr.Zero, out _, ref wlanInterfaceData, IntPtr.Zero);
+                var getResult = (WiFiError)NativeWiFi.WlanQueryInterface(clientHandle, ref interfaceId, NativeWiFi.WLAN_INTF_OPCODE.wlan_intf_opcode_radio_state, IntPtr.Zero, out _, ref wlanInterfaceData, IntPtr.Zero);
 
                 return getResult == WiFiError.Success;
             }
