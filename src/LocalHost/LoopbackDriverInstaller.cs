@@ -23,6 +23,43 @@ namespace Quavilor.SecondScreen.Network.LocalHost
         [DllImport("kernel32.dll", SetLastError = true)]
         private static extern bool Wow64RevertWow64FsRedirection(IntPtr ptr);
 
+        // WINTRUST_ACTION_GENERIC_VERIFY_V2: Authenticode verification of a file's signature.
+        private static readonly Guid WinTrustActionGenericVerifyV2 = new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
+        private const uint WTD_UI_NONE = 2;
+        private const uint WTD_REVOKE_NONE = 0;
+        private const uint WTD_CHOICE_FILE = 1;
+        private const uint WTD_STATEACTION_IGNORE = 0;
+
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        private struct WINTRUST_FILE_INFO
+        {
+            public uint cbStruct;
+            public string pcwszFilePath;
+            public IntPtr hFile;
+            public IntPtr pgKnownSubject;
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct WINTRUST_DATA
+        {
+            public uint cbStruct;
+            public IntPtr pPolicyCallbackData;
+            public IntPtr pSIPClientData;
+            public uint dwUIChoice;
+            public uint fdwRevocationChecks;
+            public uint dwUnionChoice;
+            public IntPtr pFile;
+            public uint dwStateAction;
+            public IntPtr hWVTStateData;
+            public IntPtr pwszURLReference;
+            public uint dwProvFlags;
+            public uint dwUIContext;
+            public IntPtr pSignatureSettings;
+        }
+
+        [DllImport("wintrust.dll")]
+        private static extern int WinVerifyTrust(IntPtr hwnd, [MarshalAs(UnmanagedType.LPStruct)] Guid pgActionID, ref WINTRUST_DATA pWVTData);
+
         #endregion
 
         #region Public static properties
@@ -87,9 +124,11 @@ namespace Quavilor.SecondScreen.Network.LocalHost
                 Log.Write($"filePath = {filePath}");
 
                 X509Certificate x509 = X509Certificate.CreateFromSignedFile(filePath);
-                // The comparison is an exact string match against the signer certificate's hash.
-                // An unsigned file throws inside CreateFromSignedFile and ends up returning false.
-                if (x509.GetCertHashString() == CertificateHashString)
+                // The comparison is an exact string match against the signer certificate's hash,
+                // and the file's own signature must verify, so a modified file that keeps the
+                // signer certificate is refused. An unsigned file throws inside
+                // CreateFromSignedFile and ends up returning false.
+                if (x509.GetCertHashString() == CertificateHashString && IsSignatureVerified(filePath))
                 {
                     isTrusted = true;
                 }
@@ -101,6 +140,41 @@ namespace Quavilor.SecondScreen.Network.LocalHost
 
             Log.Write($"isTrusted = {isTrusted.ToString()}");
             return isTrusted;
+        }
+
+        /// <summary>
+        /// Verifies the file's Authenticode signature with WinVerifyTrust: the file is unchanged
+        /// since it was signed and its signer chains to a trusted root.
+        /// </summary>
+        private static bool IsSignatureVerified(string filePath)
+        {
+            WINTRUST_FILE_INFO fileInfo = new WINTRUST_FILE_INFO
+            {
+                cbStruct = (uint)Marshal.SizeOf<WINTRUST_FILE_INFO>(),
+                pcwszFilePath = filePath,
+            };
+            IntPtr pFile = Marshal.AllocHGlobal(Marshal.SizeOf<WINTRUST_FILE_INFO>());
+            Marshal.StructureToPtr(fileInfo, pFile, false);
+            try
+            {
+                WINTRUST_DATA data = new WINTRUST_DATA
+                {
+                    cbStruct = (uint)Marshal.SizeOf<WINTRUST_DATA>(),
+                    dwUIChoice = WTD_UI_NONE,
+                    fdwRevocationChecks = WTD_REVOKE_NONE,
+                    dwUnionChoice = WTD_CHOICE_FILE,
+                    pFile = pFile,
+                    dwStateAction = WTD_STATEACTION_IGNORE,
+                };
+                int result = WinVerifyTrust(IntPtr.Zero, WinTrustActionGenericVerifyV2, ref data);
+                Log.Write($"WinVerifyTrust = {result}");
+                return result == 0;
+            }
+            finally
+            {
+                Marshal.DestroyStructure<WINTRUST_FILE_INFO>(pFile);
+                Marshal.FreeHGlobal(pFile);
+            }
         }
 
         private static void RunDevCon(string arguments)
