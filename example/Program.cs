@@ -50,7 +50,7 @@ namespace Quavilor.SecondScreen.Network.Example
             Console.WriteLine($"GetWiFiDirectMacAddress = {(macAddress == null ? "no Wi-Fi Direct adapter found" : Convert.ToHexString(macAddress))}");
             Console.WriteLine($"IsWiFiDirectInUse = {wiFiDirectInterface.IsWiFiDirectInUse()}");
 
-            WiFiDirectConnector connector = new WiFiDirectConnector();
+            using WiFiDirectConnector connector = new WiFiDirectConnector();
             DeviceInformation device = await DeviceInformation.CreateFromIdAsync(deviceId);
             Console.WriteLine($"RequestPairDeviceAsync = {await connector.RequestPairDeviceAsync(device.Pairing)}");
             Console.WriteLine($"ConnectWiFiDirectAsync = {await connector.ConnectWiFiDirectAsync(device)}");

@@ -9,9 +9,25 @@ namespace Quavilor.SecondScreen.Network.WiFiDirect
 {
     /// <summary>
     /// Wi-Fi Direct Connector
+    /// <para/>Holds the connection of the last ConnectWiFiDirectAsync until the next one or
+    /// Dispose closes it.
     /// </summary>
-    public class WiFiDirectConnector
+    public class WiFiDirectConnector : IDisposable
     {
+        /// <summary>
+        /// The device of the last connection, kept so that it is closed, not dropped.
+        /// </summary>
+        private WiFiDirectDevice wiFiDirectDevice_;
+
+        /// <summary>
+        /// Close the connection held by this connector.
+        /// </summary>
+        public void Dispose()
+        {
+            wiFiDirectDevice_?.Dispose();
+            wiFiDirectDevice_ = null;
+        }
+
         /// <summary>
         /// Request to pair with a device.
         /// </summary>
@@ -64,14 +80,18 @@ namespace Quavilor.SecondScreen.Network.WiFiDirect
 
                 result = pairResult_.Status;
                 Log.Write("pairResult_.Status = " + pairResult_.Status.ToString());
-
-                // Skipped if pairing throws, which leaves OnPairingRequested attached to this
-                // pairing object.
-                customPairing_.PairingRequested -= OnPairingRequested;
             }
             catch (Exception ex)
             {
                 Log.Write("Exception : " + ex.Message);
+            }
+            finally
+            {
+                // Detached on every path, also when pairing throws.
+                if (customPairing_ != null)
+                {
+                    customPairing_.PairingRequested -= OnPairingRequested;
+                }
             }
 
             return result;
@@ -109,6 +129,11 @@ namespace Quavilor.SecondScreen.Network.WiFiDirect
                 {
                     return connectionStatus;
                 }
+
+                // The previous connection is closed and this one is held until the next call or
+                // Dispose.
+                wiFiDirectDevice_?.Dispose();
+                wiFiDirectDevice_ = wiFiDirectDevice;
 
                 Log.Write("ConnectionStatus = " + wiFiDirectDevice.ConnectionStatus.ToString());
                 // The status is read once, right after FromIdAsync returns; later changes on the

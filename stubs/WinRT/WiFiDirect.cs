@@ -1,6 +1,8 @@
 // Stand-in for the Windows Runtime's Windows.Devices.WiFiDirect, for the net10.0 build: there is no
 // Wi-Fi Direct radio here. A device that the Windows.Devices.Enumeration stand-in has paired with
-// connects; any other id gives null. Only the members that the library calls.
+// connects, until Dispose (Close) closes the connection; any other id gives null. Only the members
+// that the library calls.
+using System;
 using Windows.Devices.Enumeration;
 using Windows.Foundation;
 
@@ -18,15 +20,22 @@ namespace Windows.Devices.WiFiDirect
     /// <summary>
     /// A connected Wi-Fi Direct device.
     /// </summary>
-    public sealed class WiFiDirectDevice
+    public sealed class WiFiDirectDevice : IDisposable
     {
+        private WiFiDirectConnectionStatus connectionStatus = WiFiDirectConnectionStatus.Connected;
+
         private WiFiDirectDevice()
         {
         }
 
         public WiFiDirectConnectionStatus ConnectionStatus
         {
-            get { return WiFiDirectConnectionStatus.Connected; }
+            get { return connectionStatus; }
+        }
+
+        public void Dispose()
+        {
+            connectionStatus = WiFiDirectConnectionStatus.Disconnected;
         }
 
         public static IAsyncOperation<WiFiDirectDevice> FromIdAsync(string deviceId)
