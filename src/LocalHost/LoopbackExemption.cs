@@ -156,7 +156,11 @@ namespace Quavilor.SecondScreen.Network.LocalHost
                             SID_AND_ATTRIBUTES[] LoopbackExemptApp = new SID_AND_ATTRIBUTES[enumAppList.Count + 1];
 
                             LoopbackExemptApp[0].Attributes = 0;
-                            ConvertStringSidToSid(sid, out LoopbackExemptApp[0].Sid);
+                            if (!ConvertStringSidToSid(sid, out LoopbackExemptApp[0].Sid))
+                            {
+                                Log.Write("ConvertStringSidToSid failed");
+                                return;
+                            }
 
                             for (int i = 0; i < enumAppList.Count; i++)
                             {
@@ -167,6 +171,9 @@ namespace Quavilor.SecondScreen.Network.LocalHost
                             // A nonzero result is only logged. The caller is not told whether the
                             // exemption took effect.
                             uint res = NetworkIsolationSetAppContainerConfig((uint)LoopbackExemptApp.Length, LoopbackExemptApp);
+                            // The SID from ConvertStringSidToSid is the caller's to free
+                            // (LocalFree, which FreeHGlobal calls on Windows).
+                            Marshal.FreeHGlobal(LoopbackExemptApp[0].Sid);
                             Log.Write($"Set loopback exemption result = {res.ToString()}");
                         }
                     }

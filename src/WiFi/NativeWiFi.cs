@@ -266,6 +266,7 @@ namespace Quavilor.SecondScreen.Network.WiFi
             if (handle != IntPtr.Zero)
             {
                 NativeWiFi.WlanCloseHandle(handle, IntPtr.Zero);
+                handle = IntPtr.Zero;
             }
         }
 
