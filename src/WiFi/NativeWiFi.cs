@@ -245,7 +245,7 @@ namespace Quavilor.SecondScreen.Network.WiFi
 
         #endregion
 
-        #region Methoids
+        #region Methods
 
         /// <summary>
         /// Constructor
@@ -367,7 +367,7 @@ namespace Quavilor.SecondScreen.Network.WiFi
         {
             Log.Write("(+)");
 
-            IntPtr NewBridgeBssId = IntPtr.Zero; // Create a C-style null pointer. 
+            IntPtr radioStatePtr = IntPtr.Zero; // Create a C-style null pointer. 
 
             try
             {
@@ -389,24 +389,24 @@ namespace Quavilor.SecondScreen.Network.WiFi
 
                 // Only the software radio state is set; phy index 0 and the hardware state stay at
                 // their default of zero.
-                NativeWiFi.WLAN_PHY_RADIO_STATE bridgeBss = new NativeWiFi.WLAN_PHY_RADIO_STATE();
+                NativeWiFi.WLAN_PHY_RADIO_STATE radioState = new NativeWiFi.WLAN_PHY_RADIO_STATE();
 
-                bridgeBss.dot11SoftwareRadioState = NativeWiFi.DOT11_RADIO_STATE.dot11_radio_state_on;
+                radioState.dot11SoftwareRadioState = NativeWiFi.DOT11_RADIO_STATE.dot11_radio_state_on;
 
-                int bridgeBssSize = Marshal.SizeOf(bridgeBss);
+                int radioStateSize = Marshal.SizeOf(radioState);
 
                 // Allocate a fixed block of global memory
-                NewBridgeBssId = Marshal.AllocHGlobal(bridgeBssSize);
+                radioStatePtr = Marshal.AllocHGlobal(radioStateSize);
                 // Copy from a structure to memory block.
-                Marshal.StructureToPtr(bridgeBss, NewBridgeBssId, false);
+                Marshal.StructureToPtr(radioState, radioStatePtr, false);
 
                 // Set Wi-Fi radio to ON.
                 int result = NativeWiFi.WlanSetInterface(
                     handle,
                     wiFiInterfaceId,
                     NativeWiFi.WLAN_INTF_OPCODE.wlan_intf_opcode_radio_state,
-                    bridgeBssSize,
-                    NewBridgeBssId,
+                    radioStateSize,
+                    radioStatePtr,
                     IntPtr.Zero);
                 // The result is only logged; callers get no indication of whether the radio was
                 // switched on.
@@ -415,10 +415,10 @@ namespace Quavilor.SecondScreen.Network.WiFi
             finally
             {
                 // Memory from AllocHGlobal is freed here on every path once allocated.
-                if (NewBridgeBssId != IntPtr.Zero)
+                if (radioStatePtr != IntPtr.Zero)
                 {
                     // Release the allocated memory block.
-                    Marshal.FreeHGlobal(NewBridgeBssId);
+                    Marshal.FreeHGlobal(radioStatePtr);
                 }
             }
         }
