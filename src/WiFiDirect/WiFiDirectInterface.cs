@@ -57,14 +57,14 @@ namespace Quavilor.SecondScreen.Network.WiFiDirect
 
         public byte[] GetWiFiDirectMacAddress()
         {
-            NetworkInterface WiFiDirectInterface = GetWiFiDirectNetworkInterface();
+            NetworkInterface networkInterface = GetWiFiDirectNetworkInterface();
             // Null means neither the legacy virtual adapter nor a WiFiCx adapter was found;
             // callers must handle a missing address.
-            if (WiFiDirectInterface == null) return null;
+            if (networkInterface == null) return null;
 
-            Log.Write($"Name = {WiFiDirectInterface.Name}");
+            Log.Write($"Name = {networkInterface.Name}");
 
-            return WiFiDirectInterface.GetPhysicalAddress()?.GetAddressBytes();
+            return networkInterface.GetPhysicalAddress()?.GetAddressBytes();
         }
 
         public bool IsWiFiDirectInUse()
@@ -158,8 +158,7 @@ namespace Quavilor.SecondScreen.Network.WiFiDirect
             try
             {
                 WiFiError wiFiError;
-                // The first argument is the requested WLAN client version.
-                wiFiError = (WiFiError)NativeWiFi.WlanOpenHandle(2, IntPtr.Zero, out _, out clientHandle);
+                wiFiError = (WiFiError)NativeWiFi.WlanOpenHandle(NativeWiFi.WLAN_API_VERSION_2_0, IntPtr.Zero, out _, out clientHandle);
                 if (wiFiError != WiFiError.Success)
                 {
                     return false;
