@@ -68,11 +68,11 @@ namespace Quavilor.SecondScreen.Network.WiFiDirect
                 // device using a specific DevicePairingKinds
 
                 DevicePairingKinds ceremoniesSelected = DevicePairingKinds.ConfirmOnly;
-                uint protectionLevelSelected = (uint)DevicePairingProtectionLevel.Default;
+                DevicePairingProtectionLevel protectionLevelSelected = DevicePairingProtectionLevel.Default;
 
-                Log.Write("protectionLevelSelected = " + protectionLevelSelected.ToString());
+                Log.Write("protectionLevelSelected = " + protectionLevelSelected.ToString("D"));
 
-                var task = customPairing_.PairAsync(ceremoniesSelected, (DevicePairingProtectionLevel)protectionLevelSelected);
+                var task = customPairing_.PairAsync(ceremoniesSelected, protectionLevelSelected);
                 // Blocks the calling thread until pairing finishes instead of awaiting, so this
                 // async method does not yield while pairing.
                 task.AsTask().Wait();
