@@ -284,7 +284,7 @@ namespace Quavilor.SecondScreen.Network.LocalHost
             IntPtr ContainerSidsPtr = System.IntPtr.Zero;
             UInt32 ContainerSidsSize = 0;
             UInt32 hr = 0;
-            Int32 sizeOfLoopBackAppClass = 0;
+            Int32 sizeOfSidAndAttributes = 0;
             try
             {
                 GCHandle h_ContainerSidsSize = GCHandle.Alloc(ContainerSidsSize, GCHandleType.Pinned);
@@ -292,7 +292,7 @@ namespace Quavilor.SecondScreen.Network.LocalHost
 
                 hr = NetworkIsolationGetAppContainerConfig(out ContainerSidsSize, out ContainerSidsPtr);
 
-                sizeOfLoopBackAppClass = Marshal.SizeOf(typeof(SID_AND_ATTRIBUTES));
+                sizeOfSidAndAttributes = Marshal.SizeOf(typeof(SID_AND_ATTRIBUTES));
 
                 Log.Write($"size = {ContainerSidsSize.ToString()}, result = {hr.ToString()}");
 
@@ -307,7 +307,7 @@ namespace Quavilor.SecondScreen.Network.LocalHost
                         // The SID pointers copied from this buffer are later passed straight to
                         // NetworkIsolationSetAppContainerConfig, so the buffer must stay valid
                         // until that call.
-                        ContainerSidsPtr = new System.IntPtr(ContainerSidsPtr.ToInt64() + sizeOfLoopBackAppClass);
+                        ContainerSidsPtr = new System.IntPtr(ContainerSidsPtr.ToInt64() + sizeOfSidAndAttributes);
                     }
                 }
 
